@@ -1,7 +1,7 @@
 /*
  * Builds the grids from LogRows made in code. The MAF tables get a mafGToHz that puts g/s under 3
- * in the first entry's bucket and the rest in the second, as the window's BinMafGToHz would for a
- * table of 2, 4 and 6 g/s.
+ * in the first entry's bucket and the rest in the second, as the window's BinMafGToHz does with a
+ * table of 2, 4 and 6 g/s for the values up to 4 g/s used here.
  */
 using System;
 using System.Data;
