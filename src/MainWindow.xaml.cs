@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -100,8 +101,7 @@ namespace BelteRio
 
         /// <summary>
         /// Mode read from the image: true when the mode bit is clear, false when it is set, and
-        /// null when unknown or after Clear. It drives the mode label and which correction button
-        /// is enabled.
+        /// null when unknown. It drives the mode label and which correction button is enabled.
         /// </summary>
         private bool? mafEnabledInBin = null;
 
@@ -767,7 +767,7 @@ namespace BelteRio
 
             text = text.Replace("x", "").Trim();
 
-            if (!double.TryParse(text, out double speed))
+            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double speed))
                 speed = 1;
 
             if (speed <= 0)
@@ -965,6 +965,15 @@ namespace BelteRio
 
                 liveSparkPoints.Add(new ObservablePoint(x, row.Timing));
                 liveKnockPoints.Add(new ObservablePoint(x, row.KnockRetard));
+            }
+
+            // The X axis follows the rebuilt window, as it does in AppendLiveChartPoint; limits
+            // left from an earlier position would show none of these rows.
+            var axis = LivePlaybackChart.XAxes?.FirstOrDefault() as Axis;
+            if (axis != null)
+            {
+                axis.MinLimit = startIndex + 1;
+                axis.MaxLimit = currentIndex + 1;
             }
         }
 
@@ -1573,10 +1582,9 @@ namespace BelteRio
             object? sender,
             RoutedEventArgs e)
         {
-            // Resets the log rows, playback readouts, every grid and the row counters, and returns
-            // the mode label and the three correction and save buttons to their no-BIN state.
-            // originalBinData, correctedBinData, mafBinaryLoaded and the MAF table keep their
-            // values.
+            // Resets the log rows, playback readouts, every grid and the row counters. The loaded
+            // BIN, its mode, any corrected image and the MAF table keep their values, so the mode
+            // label and correction buttons are set from them as for a BIN with no logs.
             loadedRows.Clear();
 
             playbackTimer.Stop();
@@ -1596,11 +1604,7 @@ namespace BelteRio
             ValidRowsText.Text = "0";
             SkippedRowsText.Text = "0";
 
-            mafEnabledInBin = null;
-            CorrectVeButton.IsEnabled = false;
-            CorrectMafButton.IsEnabled = false;
-            SaveCorrectedBinButton.IsEnabled = false;
-            FuelingModeText.Text = "Fueling Mode: No BIN Loaded";
+            UpdateCorrectionButtonState();
         }
 
         /// <summary>
@@ -1698,7 +1702,20 @@ namespace BelteRio
             if (dlg.ShowDialog() != true)
                 return;
 
-            File.WriteAllBytes(dlg.FileName, correctedBinData);
+            try
+            {
+                File.WriteAllBytes(dlg.FileName, correctedBinData);
+            }
+            catch (Exception ex)
+            {
+                WpfMessageBox.Show(
+                    "Failed to save corrected BIN:\n\n" + ex.Message,
+                    "BIN Save Error",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+
+                return;
+            }
 
             lastBinFolder = Path.GetDirectoryName(dlg.FileName) ?? "";
             SaveLastFolders();

@@ -248,7 +248,7 @@ namespace BelteRio.Helpers
                 }
 
                 // 3折以上：橘 → 紅
-                double strength = Math.Min(number, 5) / 5.0;
+                double strength = (Math.Min(number, 5) - 3.0) / 2.0;
 
                 var orange = Color.FromRgb(255, 150, 50);
                 var red = Color.FromRgb(220, 50, 50);
