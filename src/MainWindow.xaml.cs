@@ -97,7 +97,7 @@ namespace BelteRio
         /// Set around programmatic slider moves in ShowPlaybackRow, so that
         /// PlaybackSlider_ValueChanged ignores them instead of calling ShowPlaybackRow again.
         /// </summary>
-        private bool isDraggingPlaybackSlider = false;
+        private bool isUpdatingPlaybackSlider = false;
 
         /// <summary>
         /// Mode read from the image: true when the mode bit is clear, false when it is set, and
@@ -873,9 +873,9 @@ namespace BelteRio
 
             // Setting the slider raises ValueChanged; the flag makes that handler return, so
             // showing a row does not call ShowPlaybackRow a second time.
-            isDraggingPlaybackSlider = true;
+            isUpdatingPlaybackSlider = true;
             PlaybackSlider.Value = index;
-            isDraggingPlaybackSlider = false;
+            isUpdatingPlaybackSlider = false;
 
             // While playing, one point per shown row is appended so the chart scrolls. When paused
             // or stopped (slider moves, Stop, reset), the shown row can jump anywhere, so the
@@ -1004,7 +1004,7 @@ namespace BelteRio
             object? sender,
             RoutedPropertyChangedEventArgs<double> e)
         {
-            if (isDraggingPlaybackSlider)
+            if (isUpdatingPlaybackSlider)
                 return;
 
             if (loadedRows.Count == 0)
