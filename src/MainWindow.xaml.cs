@@ -347,8 +347,6 @@ namespace BelteRio
                 return;
             }
 
-            byte lifetime = originalBinData![0x00022031];
-
             string modeName;
 
             // An unknown mode leaves both buttons disabled and returns before the pending and log
