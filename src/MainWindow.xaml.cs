@@ -266,7 +266,7 @@ namespace BelteRio
                     return;
                 }
 
-                for (int i = 0; i < 77; i++)
+                for (int i = 0; i < mafTransferGperS.Length; i++)
                 {
                     int offset = 0x000228C8 + (i * 2);
 
@@ -2071,12 +2071,12 @@ namespace BelteRio
                         if (Math.Abs(correctionPercent) < 0.001)
                             continue;
 
-                        // Cells run row by row, 17 bytes per RPM row, matching mapZones.Length.
+                        // Cells run row by row, one byte per MAP zone, so 17 bytes per RPM row.
                         // For example, rpmIndex 2 and mapIndex 5 in table 1 address 0x00023171 +
                         // 34 + 5.
                         int address =
                             baseAddress +
-                            (rpmIndex * 17) +
+                            (rpmIndex * mapZones.Length) +
                             mapIndex;
 
                         if (address >= bin.Length)
@@ -2112,7 +2112,7 @@ namespace BelteRio
             const int mapAddress1 = 0x000231F9;
             const int mapAddress2 = 0x0002320D;
 
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < mapZones.Length; i++)
             {
                 if (mapAddress1 + i < bin.Length &&
                     mapAddress2 + i < bin.Length)
